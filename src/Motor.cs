@@ -284,9 +284,9 @@ namespace BrameVik
         // Baixa um arquivo do pacote por Range para .tmp, confere o SHA-256, copia para o lugar.
         void RestaurarArquivo(ArqPacote a, long feitoAntes)
         {
-            // A trailing backslash on the prefix stops a sibling folder with the same starting
+            // A trailing separator on the prefix stops a sibling folder with the same starting
             // name from passing the check.
-            var fora = Path.GetFullPath(pasta).TrimEnd('\\') + "\\";
+            var fora = Path.GetFullPath(pasta).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             var destino = Path.GetFullPath(Path.Combine(pasta,
                       a.Caminho.Replace('/', '\\')));
             if (!destino.StartsWith(fora, StringComparison.OrdinalIgnoreCase))
@@ -609,7 +609,7 @@ namespace BrameVik
 
             DateTime ultimo = DateTime.UtcNow;
             var io = new byte[1024 * 1024];
-            string raiz = Path.GetFullPath(pasta).TrimEnd('\\') + "\\";
+            string raiz = Path.GetFullPath(pasta).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
 
             while (true)
             {

@@ -197,7 +197,7 @@ namespace BrameVik
                         sb.AppendLine("getGameVersion=" + gv);
                     }
                     // Testa se a URL HTTPS do manifesto é trocada por HTTP.
-                    string patchHttps = "https://203.0.113.10/pc/manifest.json";
+                    string patchHttps = Regex.Replace(url, "^https?://", "https://", RegexOptions.IgnoreCase);
                     string preferido = Rede.PreferirHttp(patchHttps);
                     sb.AppendLine("preferirHttp=" + preferido);
                     if (preferido.StartsWith("http://", StringComparison.OrdinalIgnoreCase))
@@ -242,6 +242,9 @@ namespace BrameVik
     // Arranque do jogo: confere o manifesto, atualiza se preciso, aponta o launcher oficial pro servidor e o abre.
     public static class Mystic
     {
+        // Servidor usado quando nem o manifesto nem o patch dizem qual.
+        public static readonly string Servidor = Config.ServidorPadrao;
+
         // Lê chaves do Mystic.ini ao lado do GarreTix.exe (Manifesto, Servidor).
         public static string LerIni(string pasta, string chave)
         {
