@@ -157,7 +157,7 @@ namespace BrameVik
             relogio.Stop();
             Livre(true);
             pausar.Enabled = false;
-            if (x.Pausado) instalar.Text = Txt.T("Continuar", "Resume");
+            instalar.Text = x.Pausado ? Txt.T("Continuar", "Resume") : Txt.T("Instalar", "Install");
             if (x.Falhou)
             {
                 etapa.Text = Txt.T("A instalação falhou.", "The installation failed.");
