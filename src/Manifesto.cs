@@ -26,6 +26,7 @@ namespace BrameVik
         public string Servidor = "";
         public string InstaladorVersao = "";
         public string InstaladorUrl = "";
+        public string InstaladorSha256 = "";
         public string Lista = "";
         public long TamanhoExtraido;
         public long TamanhoPacote;
@@ -78,9 +79,10 @@ namespace BrameVik
             m.Servidor = S(d, "servidor", "").Trim().TrimEnd('/');
             m.InstaladorVersao = S(d, "instaladorVersao", "").Trim();
             m.InstaladorUrl = S(d, "instaladorUrl", "").Trim();
+            m.InstaladorSha256 = S(d, "instaladorSha256", "").Trim().ToLowerInvariant();
             m.Lista = S(d, "lista", "").Trim();
             if (string.IsNullOrEmpty(m.NovaUrl)) m.NovaUrl = S(d, "redirect", "").Trim();
-            // versao e url do instalador dentro de um objeto "instalador"
+            // versao, url e sha256 do instalador dentro de um objeto "instalador"
             object io;
             if (d.TryGetValue("instalador", out io))
             {
@@ -89,6 +91,7 @@ namespace BrameVik
                 {
                     if (string.IsNullOrEmpty(m.InstaladorVersao)) m.InstaladorVersao = S(dins, "versao", "").Trim();
                     if (string.IsNullOrEmpty(m.InstaladorUrl)) m.InstaladorUrl = S(dins, "url", "").Trim();
+                    if (string.IsNullOrEmpty(m.InstaladorSha256)) m.InstaladorSha256 = S(dins, "sha256", "").Trim().ToLowerInvariant();
                 }
             }
             m.TamanhoExtraido = L(d, "tamanhoExtraido");

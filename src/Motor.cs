@@ -579,7 +579,7 @@ namespace BrameVik
             }
         }
 
-        static string Sha(string arquivo)
+        internal static string Sha(string arquivo)
         {
             using (var sha = SHA256.Create())
             using (var fs = new FileStream(arquivo, FileMode.Open, FileAccess.Read, FileShare.Read, 1024 * 1024))

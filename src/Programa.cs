@@ -344,6 +344,11 @@ namespace BrameVik
                             if (!u.StartsWith("http", StringComparison.OrdinalIgnoreCase))   // relativa → resolve contra o manifesto
                                 u = new Uri(new Uri(m.Url), u).ToString();
                             Rede.BaixarArquivo(u, novo);
+                            if (Motor.Sha(novo) != m.InstaladorSha256)   // só troca pelo exe que o manifesto confirma
+                            {
+                                File.Delete(novo);
+                                throw new Exception(Txt.T("O instalador novo chegou com SHA-256 diferente do manifesto.", "The new installer's SHA-256 does not match the manifest."));
+                            }
                             string cur = Path.Combine(pasta, "GarreTix.exe");
                             string velho = Path.Combine(pasta, "GarreTix.old.exe");
                             try { if (File.Exists(velho)) File.Delete(velho); } catch { }
@@ -357,7 +362,7 @@ namespace BrameVik
 
                         string cv = Path.Combine(pasta, "mystic-versao.txt");
                         string atual = File.Exists(cv) ? File.ReadAllText(cv).Trim() : "";
-                        if (!string.IsNullOrEmpty(m.Versao) && atual.Length > 0 && atual != m.Versao)
+                        if (!string.IsNullOrEmpty(m.Versao) && atual.Length > 0 && atual != m.Versao && Array.IndexOf(args, "--elevado") < 0)   // a cópia elevada não pergunta de novo
                         {
                             L("versao nova do cliente " + atual + " -> " + m.Versao);
                             if (MessageBox.Show(Txt.T("Há uma versão nova do jogo (" + m.Versao + "). Atualizar agora?",
@@ -423,7 +428,7 @@ namespace BrameVik
                 {
                     try
                     {
-                        string targs = "--jogar --elevado";
+                        string targs = "--jogar --elevado --sem-conferir";   // a cópia elevada não repete a conferência
                         if (semRede) targs += " --sem-rede";
                         if (semAbrir) targs += " --sem-abrir";
                         if (semRegistro) targs += " --sem-registro";

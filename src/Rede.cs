@@ -55,7 +55,7 @@ namespace BrameVik
             }
         }
 
-        /// <summary>Se o endereço já vem https para a nossa VPS (IP puro), troca o esquema por http.</summary>
+        /// <summary>Se o endereço já vem https para esta máquina (loopback), troca o esquema por http.</summary>
         public static string PreferirHttp(string url)
         {
             if (string.IsNullOrEmpty(url)) return url;
@@ -63,15 +63,9 @@ namespace BrameVik
             try { u = new Uri(url); } catch { return url; }
             if (!u.Scheme.Equals("https", StringComparison.OrdinalIgnoreCase)) return url;
             string h = (u.Host ?? "").ToLowerInvariant();
-            if (h == "203.0.113.10" || h == "192.168.77.33" || h == "127.0.0.1" || h == "localhost" || h == "::1")
+            if (h == "127.0.0.1" || h == "localhost" || h == "::1")
                 return "http://" + u.Authority + u.PathAndQuery + u.Fragment;
             return url;
-        }
-
-        static string SemHttps(string url)
-        {
-            if (string.IsNullOrEmpty(url) || !url.StartsWith("https://", StringComparison.OrdinalIgnoreCase)) return url;
-            return "http://" + url.Substring(8);
         }
 
         public static bool EhFalhaSsl(Exception ex)
@@ -93,8 +87,8 @@ namespace BrameVik
         {
             if (ex == null) return "";
             if (EhFalhaSsl(ex))
-                return Txt.T("O Windows deste PC não conseguiu abrir uma conexão segura (SSL/TLS).\nIsso pode ser antivírus, data/hora errada ou uma configuração do sistema.\nO instalador tenta de novo pelo endereço sem https (o da VPS). Se o erro continuar, baixe de novo o instalador em http://203.0.113.10/GarreTix.exe",
-                             "This PC could not open a secure connection (SSL/TLS).\nThis can be antivirus, a wrong clock, or a Windows setting.\nThe installer retries over plain HTTP (the VPS). If it keeps failing, download the installer again from http://203.0.113.10/GarreTix.exe");
+                return Txt.T("O Windows deste PC não conseguiu abrir uma conexão segura (SSL/TLS).\nIsso pode ser antivírus, data/hora errada ou uma configuração do sistema.\nSe o erro continuar, baixe de novo o instalador em http://203.0.113.10/GarreTix.exe",
+                             "This PC could not open a secure connection (SSL/TLS).\nThis can be antivirus, a wrong clock, or a Windows setting.\nIf it keeps failing, download the installer again from http://203.0.113.10/GarreTix.exe");
             return ex.Message;
         }
 
@@ -162,20 +156,12 @@ namespace BrameVik
             AtivarTls();
             string atual = PreferirHttp(url);
             Exception ultimo = null;
-            bool tentouHttp = false;
             for (int t = 0; t < 3; t++)
             {
                 try { return acao(atual); }
                 catch (Exception e)
                 {
                     ultimo = e;
-                    if (!tentouHttp && EhFalhaSsl(e) && atual.StartsWith("https://", StringComparison.OrdinalIgnoreCase))
-                    {
-                        atual = SemHttps(atual);
-                        tentouHttp = true;
-                        t = -1;
-                        continue;
-                    }
                 }
                 if (t < 2) System.Threading.Thread.Sleep(1000 * (t + 1));
             }

@@ -1,4 +1,10 @@
+using System;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Text;
+using System.Threading;
 using Xunit;
 
 namespace BrameVik.Testes
@@ -67,7 +73,13 @@ namespace BrameVik.Testes
                 Assert.Equal(0, c.Auto());
                 string man = Path.Combine(c.Srv.Saida, "manifest.json");
                 File.Copy(Caso.Exe, Path.Combine(c.Srv.Saida, "novo.exe"));
-                File.WriteAllText(man, c.Ler(man).Replace("\"versao\":", "\"instaladorVersao\":\"9.9.9\",\"instaladorUrl\":\"novo.exe\",\"versao\":"));
+                string sem = c.Ler(man), sha = BitConverter.ToString(SHA256.Create().ComputeHash(File.ReadAllBytes(Caso.Exe))).Replace("-", "").ToLowerInvariant();
+                // SHA-256 que não confere: o exe não é trocado
+                File.WriteAllText(man, sem.Replace("\"versao\":", "\"instaladorVersao\":\"9.9.9\",\"instaladorUrl\":\"novo.exe\",\"instaladorSha256\":\"" + new string('0', 64) + "\",\"versao\":"));
+                Assert.Equal(0, c.Rodar(c.Em("GarreTix.exe"), "--jogar", "--sem-abrir"));
+                Assert.Contains("SHA-256", c.Ler(c.JogarLog));
+                Assert.False(File.Exists(c.Em("GarreTix.old.exe")) || File.Exists(c.Em("GarreTix.novo.exe")));
+                File.WriteAllText(man, sem.Replace("\"versao\":", "\"instalador\":{\"versao\":\"9.9.9\",\"url\":\"novo.exe\",\"sha256\":\"" + sha + "\"},\"versao\":"));
                 Assert.Equal(0, c.Rodar(c.Em("GarreTix.exe"), "--jogar"));
                 Assert.True(File.Exists(c.Em("GarreTix.old.exe")));
                 Caso.Esperar(() => File.Exists(c.Em("Mir4Launcher/aberto.txt")));
@@ -86,6 +98,14 @@ namespace BrameVik.Testes
                 foreach (string l in new[] { "protocolo=", "manifesto=" + c.Manifesto, "manifesto_ok bytes=", "servidor=" + c.Srv.Url,
                     "getMainImage_ok bytes=", "getGameVersion={\"ReleaseGameVersion\":7}", "preferirHttp=http://127.0.0.1", "fallback_http_ok bytes=" })
                     Assert.Contains(l, s);
+                // https para um servidor que só fala http: falha, sem repetir o pedido por http
+                var t = new TcpListener(IPAddress.Parse("127.0.0.2"), 0);
+                t.Start();
+                byte[] resp = Encoding.UTF8.GetBytes("HTTP/1.0 200 OK\r\n\r\n" + c.Ler(Path.Combine(c.Srv.Saida, "manifest.json")));
+                new Thread(() => { try { while (true) using (var k = t.AcceptSocket()) { k.Receive(new byte[65536]); k.Send(resp); k.Shutdown(SocketShutdown.Both); } } catch { } }) { IsBackground = true }.Start();
+                Assert.Equal(2, c.Rodar(Caso.Exe, "--teste-rede", "--manifesto", "https://" + t.LocalEndpoint + "/manifest.json", "--log", log));
+                Assert.Contains("SSL", c.Ler(log));
+                t.Stop();
                 c.Srv.Parar();
                 Assert.Equal(2, c.Rodar(Caso.Exe, "--teste-rede", "--manifesto", c.Manifesto, "--log", log));
                 Assert.StartsWith("FALHOU", c.Ler(log));
