@@ -390,7 +390,7 @@ namespace BrameVik
 
                 Rede.AtivarTls();
                 var req = (HttpWebRequest)WebRequest.Create(Rede.PreferirHttp(m.UrlDaParte(m.Partes[ip])));
-                req.UserAgent = "GarreTix-Instalador/1.1.4"; req.Timeout = 30000; req.ReadWriteTimeout = 60000;
+                req.UserAgent = Rede.Agente; req.Timeout = 30000; req.ReadWriteTimeout = 60000;
                 req.AllowAutoRedirect = true;
                 // AddRange takes an inclusive end, hence the -1. Example: 100 bytes from position
                 // 50 asks for 50-149.
@@ -481,7 +481,7 @@ namespace BrameVik
 
                         Rede.AtivarTls();
                         var req = (HttpWebRequest)WebRequest.Create(Rede.PreferirHttp(m.UrlDaParte(parte)));
-                        req.UserAgent = "GarreTix-Instalador/1.1.4";
+                        req.UserAgent = Rede.Agente;
                         req.Timeout = 30000;
                         req.ReadWriteTimeout = 60000;
                         req.AllowAutoRedirect = true;

@@ -9,12 +9,8 @@ namespace BrameVik
     public static class Rede
     {
         public const string Agente = "GarreTix-Instalador/1.1.4";
-        private delegate T Fun<T>(string url);
 
         /// <summary>TLS 1.3 + 1.2, ligado antes mesmo do primeiro pedido.</summary>
-        const int Tls12 = (int)SecurityProtocolType.Tls12;
-        const int Tls13 = 12288;
-
         static Rede()
         {
             AtivarTls();
@@ -23,7 +19,7 @@ namespace BrameVik
         public static void AtivarTls()
         {
             SecurityProtocolType prot = SecurityProtocolType.SystemDefault;
-            try { prot |= (SecurityProtocolType)Tls13; } catch { }
+            try { prot |= SecurityProtocolType.Tls13; } catch { }
             try { prot |= SecurityProtocolType.Tls12; } catch { }
             try { if ((int)prot != 0) ServicePointManager.SecurityProtocol = prot; } catch {
                 try { ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12; } catch { }
@@ -151,7 +147,7 @@ namespace BrameVik
             });
         }
 
-        static T ComRetry<T>(string url, Fun<T> acao)
+        static T ComRetry<T>(string url, Func<string, T> acao)
         {
             AtivarTls();
             string atual = PreferirHttp(url);
