@@ -1,7 +1,3 @@
-using System.Net.Security;
-using System.Security.Cryptography.X509Certificates;
-using System.Security.Cryptography;
-
 namespace BrameVik
 {
     static class Config

@@ -7,13 +7,9 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using System.Security.Principal;
 using Microsoft.Win32;
-using System.Net.Security;
 using System.Text;
-using System.Security.Cryptography.X509Certificates;
 using System.Runtime.InteropServices;
-using System.Web.Script.Serialization;
 using System.Net;
-using System.Security.Cryptography;
 
 namespace BrameVik
 {
