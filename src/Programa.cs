@@ -69,10 +69,10 @@ namespace BrameVik
             if (!string.IsNullOrEmpty(u)) return u.Trim();
             try
             {
-                string atalho = Path.Combine(Path.GetDirectoryName(Application.ExecutablePath), "manifesto.txt");
-                if (File.Exists(atalho))
+                string arquivo = Path.Combine(Path.GetDirectoryName(Application.ExecutablePath), "manifesto.txt");
+                if (File.Exists(arquivo))
                 {
-                    string t = File.ReadAllText(atalho).Trim();
+                    string t = File.ReadAllText(arquivo).Trim();
                     if (t.Length > 0) return t;
                 }
             }
@@ -193,8 +193,8 @@ namespace BrameVik
                         sb.AppendLine("getGameVersion=" + gv);
                     }
                     // Testa se a URL HTTPS do manifesto é trocada por HTTP.
-                    string patchHttps = Regex.Replace(url, "^https?://", "https://", RegexOptions.IgnoreCase);
-                    string preferido = Rede.PreferirHttp(patchHttps);
+                    string manifestoHttps = Regex.Replace(url, "^https?://", "https://", RegexOptions.IgnoreCase);
+                    string preferido = Rede.PreferirHttp(manifestoHttps);
                     sb.AppendLine("preferirHttp=" + preferido);
                     if (preferido.StartsWith("http://", StringComparison.OrdinalIgnoreCase))
                     {
