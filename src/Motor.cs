@@ -230,7 +230,6 @@ namespace BrameVik
                 Checar();
             });
             Conferidos = lista.Arquivos.Count;
-            // Clears the leftover text from the checking step.
             Info = "";     // era "i de n arquivos conferidos" da etapa anterior
 
             long bytes = 0;
@@ -257,8 +256,6 @@ namespace BrameVik
 
                 long jaFeito = 0;
                 int n = 0;
-                // The 12-byte header is read only once, at offset 0; a resumed run starts past it
-                // at offset 12 or later, so the magic is never checked twice.
                 foreach (var f in faltam)
                 {
                     Checar();
@@ -324,7 +321,7 @@ namespace BrameVik
                             File.Delete(tmp);
                             Log("sha diferente em " + a.Caminho);
                             // A hash mismatch deletes the temp file and retries. The third
-                            // mismatch becomes FalhaFinal, which the generic catch rethrows
+                            // mismatch becomes FalhaFinal, which is rethrown past the generic catch
                             // without further retries.
                             if (tent >= 3) throw new FalhaFinal(Txt.T("O arquivo chegou com defeito (SHA-256 diferente) 3 vezes: ",
                                 "The file arrived corrupted (SHA-256 mismatch) 3 times: ") + a.Caminho);
@@ -598,6 +595,8 @@ namespace BrameVik
         {
             var tmp = new byte[16];
 
+            // The 12-byte header is read only once, at offset 0; a resumed run starts past it
+            // at offset 12 or later, so the magic is never checked twice.
             if (offset == 0)
             {
                 if (disponivel < 12) return 0;
