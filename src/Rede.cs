@@ -21,7 +21,7 @@ namespace BrameVik
             SecurityProtocolType prot = SecurityProtocolType.SystemDefault;
             try { prot |= SecurityProtocolType.Tls13; } catch { }
             try { prot |= SecurityProtocolType.Tls12; } catch { }
-            try { if ((int)prot != 0) ServicePointManager.SecurityProtocol = prot; } catch {
+            try { if (prot != 0) ServicePointManager.SecurityProtocol = prot; } catch {
                 try { ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12; } catch { }
             }
             try { ServicePointManager.DefaultConnectionLimit = 8; } catch { }
